@@ -80,41 +80,41 @@ namespace DriveExport
             if (args.Length == 0)
             {
                 WriteToConsole($"Usage: DriveExport.exe configfile.xml\n\n\n");
-                return (int)ExitCode.Err_InvalidCmdLine;
+                return (int)ExitCode.CONFIG_FILE_NOT_SPECIFIED;
             }
 
 
             if (!System.IO.File.Exists(args[0]))
             {
                 WriteToConsole($"ERROR: the config file does not exist\n\n\n", ConsoleColor.Red);
-                return (int)ExitCode.Err_ConfigFileNotFound;
+                return (int)ExitCode.CONFIG_FILE_DOES_NOT_EXIST;
             }
 
             _cfg = ParseConfigFile(args[0]);
 
             if (_cfg == null)
-                return (int)ExitCode.Err_InvalidConfigFile;
+                return (int)ExitCode.CANNOT_READ_OR_INVALID_CONFIG_FILE;
 
             _cfg.DomainName = "dummy.local";
             _cfg.TelemetryLevel = 0;
      
             Loggers.Init(_cfg, true, _silentMode, _silentModeLogFile);
             Loggers.SetupLogFiles();
-            Loggers.WriteLog(LogLevel.LL_Info, "-", $"DriveExport {Assembly.GetExecutingAssembly().GetName().Version?.ToString()}");
-            Loggers.WriteLog(LogLevel.LL_Info, "-", $"DefaultConnectionLimit={ServicePointManager.DefaultConnectionLimit}");
+            Loggers.WriteLog(LogLevel.INFOM, "-", $"DriveExport {Assembly.GetExecutingAssembly().GetName().Version?.ToString()}");
+            Loggers.WriteLog(LogLevel.INFOM, "-", $"DefaultConnectionLimit={ServicePointManager.DefaultConnectionLimit}");
 
             if (ServicePointManager.DefaultConnectionLimit < 100)
             {
                 ServicePointManager.DefaultConnectionLimit = 100;
             }
 
-            Loggers.WriteLog(LogLevel.LL_Info, "-", $"DefaultConnectionLimit={ServicePointManager.DefaultConnectionLimit}");
+            Loggers.WriteLog(LogLevel.INFOM, "-", $"DefaultConnectionLimit={ServicePointManager.DefaultConnectionLimit}");
 
             var dict = new DriveExport.SharedCode.LicenseFile(DriveExport.Properties.Resources.rsa_public).GetLicenseData(File.ReadAllBytes(_cfg.LicenseFile));
             if (dict == null)
             {
                 WriteToConsole($"ERROR: License file is invalid.", ConsoleColor.Red);
-                return (int)ExitCode.Err_InvalidLicense;
+                return (int)ExitCode.LICENSE_FILE_SIGNATURE_KO;
             }
 
             LicenseData2 lic = LicenseData2.BuildFromDictionary(dict);
@@ -122,7 +122,7 @@ namespace DriveExport
             if (DateTime.UtcNow > lic.ExpirationDT)
             {
                 WriteToConsole($"ERROR: license expired on {lic.ExpirationDT}\n\n\n", ConsoleColor.Red);
-                return (int)ExitCode.Err_LicenseExpired;
+                return (int)ExitCode.LICENSE_EXPIRED;
             }
 
             _cfg.DomainName = lic.DomainName;
@@ -133,7 +133,7 @@ namespace DriveExport
             _cfg.TeamDriveDocsQuota = lic.TeamDriveDocsQuota;
 
             _cfg.DumpToStringList(false).ForEach(x => WriteToConsole(x));
-            _cfg.DumpToStringList(false).ForEach(x => Loggers.WriteLog(LogLevel.LL_Info, "-", x));
+            _cfg.DumpToStringList(false).ForEach(x => Loggers.WriteLog(LogLevel.INFOM, "-", x));
 
             try
             {
@@ -157,8 +157,8 @@ namespace DriveExport
             }
             catch (Exception x)
             {
-                Loggers.WriteLog(LogLevel.LL_Fatal, "-", "Unmanaged exception: " + x.Message);
-                Loggers.WriteLog(LogLevel.LL_Fatal, "-", "Exception details: " + x.ToString());
+                Loggers.WriteLog(LogLevel.FATAL, "-", "Unmanaged exception: " + x.Message);
+                Loggers.WriteLog(LogLevel.FATAL, "-", "Exception details: " + x.ToString());
 
                 if (Debugger.IsAttached)
                 {

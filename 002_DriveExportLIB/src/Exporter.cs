@@ -489,8 +489,8 @@ namespace DriveExportLIB
 			{
 				// Message
 				MailMessage msg = new MailMessage();
-				msg.From = new MailAddress(_cfg.EmailFromAddress);
-				_cfg.EmailToAddresses.Split(',').Select(x => x.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList().ForEach(x => msg.To.Add(x));
+				msg.From = new MailAddress(string.IsNullOrEmpty(_cfg.EmailFromAddress) ? _cfg.DomainAdminEmail : _cfg.EmailFromAddress);
+				_cfg.EmailToAddresses.Split(' ', ',', ';').Select(x => x.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList().ForEach(x => msg.To.Add(x));
 				msg.Subject = "DriveExport run report";
 				msg.Body = htmlBody;
 				msg.IsBodyHtml = true;

@@ -160,7 +160,7 @@ namespace DriveExportLIB
                 //Write to console
                 if (_cfg.DumpLogToConsole)
                 {
-                    if (level > LogLevel.INFO)
+                    if (level > LogLevel.INFOM)
                         WriteToConsole(line, ConsoleColor.Yellow);
                     else
                         WriteToConsole(line);

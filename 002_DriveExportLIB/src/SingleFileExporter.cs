@@ -161,7 +161,7 @@ namespace DriveExportLIB
                                             }
                                             else
                                                 this.Counters.IncrementWA1ERR();
-                                            DoLog(result == MediaDownloadResult.OK ? LogLevel.INFO : LogLevel.ERROR, this._currentuserEmailOrTeamDrive, $"WORKAROUND1 >>> Result: {waRes.DownloadResult.ToString()} >>> Info: {waRes.LogMessage}");
+                                            DoLog(result == MediaDownloadResult.OK ? LogLevel.INFOM : LogLevel.ERROR, this._currentuserEmailOrTeamDrive, $"WORKAROUND1 >>> Result: {waRes.DownloadResult.ToString()} >>> Info: {waRes.LogMessage}");
                                         }
                                         else
                                         {
