@@ -104,7 +104,7 @@ namespace DriveExport.Tests
 
         public void Dispose()
         {
-            if (Environment.GetEnvironmentVariable("KEEP") == null) try { Directory.Delete(Root, true); } catch (Exception) { }
+            try { Directory.Delete(Root, true); } catch (Exception) { }
         }
     }
 }
