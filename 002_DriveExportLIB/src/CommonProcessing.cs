@@ -178,10 +178,10 @@ namespace DriveExportLIB
             }
             catch (Exception ex)
             {
-                DoLog(LogLevel.ERROR, logName, "Exception: " + ex.Message);
+                DoLog(LogLevel.ERROR, logName, "Exception: " + ex.GetBaseException().Message);
                 if (_cfg.DebugMode) DoLog(LogLevel.ERROR, logName, "Exception details: " + ex.ToString());
                 processItem.Status = ProcessItemStatus.Exception_Generic;
-                processItem.ErrorDetails = ex.Message;
+                processItem.ErrorDetails = ex.GetBaseException().Message;
             }
             return processed;
         }

@@ -210,7 +210,7 @@ namespace DriveExportLIB
                 }
                 catch (Exception ex)
                 {
-                    log?.Invoke(LogLevel.ERROR, userEmails[i], "Cannot list the team drives of the user - " + ex.Message);
+                    log?.Invoke(LogLevel.ERROR, userEmails[i], "Cannot list the team drives of the user - " + ex.GetBaseException().Message);
                 }
             });
 
