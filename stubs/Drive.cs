@@ -189,7 +189,7 @@ namespace Google.Apis.Stub
                         StubDomain.CheckAccount(_account);
                         var segments = request.RequestUri.AbsolutePath.Trim('/').Split('/');
                         var query = request.RequestUri.Query.TrimStart('?').Split('&').Select(x => x.Split('=')).ToDictionary(x => x[0], x => Uri.UnescapeDataString(x.Length > 1 ? x[1] : ""));
-                        if (segments.Length != 5 || segments[3] == null || segments[4] != "export" || !query.ContainsKey("mimeType"))
+                        if (segments.Length != 5 || segments[4] != "export" || !query.ContainsKey("mimeType"))
                             return new HttpResponseMessage(HttpStatusCode.NotFound);
                         var item = StubDomain.Find(_account, segments[3], StubDomain.Items());
                         if (!StubDomain.CanExport(item, query["mimeType"]))

@@ -121,6 +121,7 @@ namespace DriveExportLIB
                         continue;
                     }
                     if (path == null) continue;
+                    if (orphan) Directory.CreateDirectory(path);
                     toExport.Add(Tuple.Create(f, path, orphan));
                 }
                 processItem.Statistics_DocCountFiltered = toExport.Count;
@@ -138,7 +139,6 @@ namespace DriveExportLIB
                         completed = false;
                         break;
                     }
-                    Directory.CreateDirectory(item.Item2);
                     ExportedItem exported = sfe.Process(item.Item1, item.Item2);
                     exported.IsOrphaned = item.Item3;
                     processed++;
