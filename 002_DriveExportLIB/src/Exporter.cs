@@ -496,6 +496,7 @@ namespace DriveExportLIB
 				msg.IsBodyHtml = true;
 
 				// Smtp client
+				using (msg)
 				using (SmtpClient smtpClient = new SmtpClient(_cfg.SMTPServer, _cfg.SMTPPort))
 				{
 					smtpClient.EnableSsl = _cfg.SMTPEnableSSL;

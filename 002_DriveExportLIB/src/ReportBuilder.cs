@@ -70,7 +70,7 @@ namespace DriveExportLIB
             //---- USERS ---
             int idxStart = _html.IndexOf("<!--###USERTABLEROW_START###-->");
             int idxEnd = _html.IndexOf("<!--###USERTABLEROW_END###-->");
-            string rowTemplate = _html.Substring(idxStart - 1, idxEnd - idxStart);
+            string rowTemplate = _html.Substring(idxStart, idxEnd - idxStart);
 
             StringBuilder sb = new StringBuilder();
             foreach (ProcessItem item in processedItemList)
@@ -115,7 +115,7 @@ namespace DriveExportLIB
         {
             int idxStart = _html.IndexOf(startMarker);
             int idxEnd = _html.IndexOf(endMarker);
-            return _html.Substring(idxStart - 1, idxEnd - idxStart);
+            return _html.Substring(idxStart, idxEnd - idxStart);
         }
 
         //Replace values

@@ -264,7 +264,7 @@ namespace DriveExportLIB
             if (fileName.Length > _cfg.MaxFilenameLength)
             {
                 var extension = Path.GetExtension(fileName);
-                var maxLength = _cfg.MaxFilenameLength - extension.Length;
+                var maxLength = _cfg.MaxFilenameLength - extension.Length - 9; // "_" and the 8 characters of the hash
                 if (maxLength < 1) maxLength = 1;
                 fileName = fileName.Substring(0, maxLength) + "_" + this.CalculateHash(fileName) + extension;
                 return fileName;

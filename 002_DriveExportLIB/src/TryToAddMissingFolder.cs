@@ -58,7 +58,7 @@ namespace DriveExportLIB
 
                         // last check and recursive addition to the linked list
                         if (parentItem.Parents != null)
-                            if (!tempItemIDsIndex.Contains(parentItem.Parents[0]))
+                            if (parentItem.Parents[0] != googleRootID && !tempItemIDsIndex.Contains(parentItem.Parents[0]))
                                 cur.AddFirst(parentItem);
                     }
                 }
