@@ -120,7 +120,7 @@ namespace DriveExportLIB
 			List<User> usersList = GoogleServices.GetUserListFromDomain(_cfg.DomainName, _cfg, this.Counters, Log);
 			
 			DoLog(LogLevel.INFOM, NOUSERLOG, "-------------- USER LIST --------------");
-			usersList.ForEach(x => DoLog(LogLevel.INFOM, NOUSERLOG, x.PrimayEmail + " : " + x.Status.ToString() + " [" + x.ErrorDetails + "]"));
+			usersList.ForEach(x => DoLog(LogLevel.INFOM, NOUSERLOG, x.PrimaryEmail + " : " + x.Status.ToString() + " [" + x.ErrorDetails + "]"));
 			DoLog(LogLevel.INFOM, NOUSERLOG, "---------------------------------------");
 
 
@@ -272,7 +272,7 @@ namespace DriveExportLIB
 				while (myMultiThreadQueue.TryDequeue(out user))
 				{
 					Interlocked.Increment(ref runningProcessCounter);
-					string userName = user.PrimayEmail;
+					string userName = user.PrimaryEmail;
 					DoLog(LogLevel.INFOM, userName, "RunningProcessCounter=" + runningProcessCounter);
 
 					user.StartDT = System.DateTime.Now;
@@ -316,7 +316,7 @@ namespace DriveExportLIB
 
 			DoLog(NOUSERLOG, new string('-', 60));
 			DoLog(NOUSERLOG, "USER_LIST:");
-			userList.ForEach(x => DoLog(NOUSERLOG, x.PrimayEmail + " : " + x.Status.ToString() + " [" + x.ErrorDetails + "]"));
+			userList.ForEach(x => DoLog(NOUSERLOG, x.PrimaryEmail + " : " + x.Status.ToString() + " [" + x.ErrorDetails + "]"));
 			DoLog(NOUSERLOG, new string('-', 60));
 		}
 
@@ -325,7 +325,7 @@ namespace DriveExportLIB
 		{
 			#region TEAMDRIVE COLLECT
 
-			List<string> userEmailList = userList.Where(x => x.Status == ProcessItemStatus.ToBeProcessed).Select(x => x.PrimayEmail).ToList();
+			List<string> userEmailList = userList.Where(x => x.Status == ProcessItemStatus.ToBeProcessed).Select(x => x.PrimaryEmail).ToList();
 
 			List<MyTeamDrive> teamDriveList;
 

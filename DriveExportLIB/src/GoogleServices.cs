@@ -135,7 +135,7 @@ namespace DriveExportLIB
 
                 users.Add(new User()
                 {
-                    PrimayEmail = email,
+                    PrimaryEmail = email,
                     Status = reason == null ? ProcessItemStatus.ToBeProcessed : ProcessItemStatus.NoFilterMatch,
                     ErrorDetails = reason
                 });

@@ -22,7 +22,7 @@ namespace DriveExportLIB
 
     public class User : ProcessItem
     {
-        public string PrimayEmail { get; set; }
+        public string PrimaryEmail { get; set; }
     }
 
     public class MyTeamDrive : ProcessItem

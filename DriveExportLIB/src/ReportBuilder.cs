@@ -82,7 +82,7 @@ namespace DriveExportLIB
                 string itemType = null;
                 if (item is User)
                 {
-                    userNameorTeamDrive = ((User)(item)).PrimayEmail;
+                    userNameorTeamDrive = ((User)(item)).PrimaryEmail;
                     itemType = "User";
                 }
                 else //TeamDrive

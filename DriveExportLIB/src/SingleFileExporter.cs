@@ -111,7 +111,7 @@ namespace DriveExportLIB
                                         exportedItem.Format = action.FileExtension;
                                         Exporter.PL.Execute(() =>
                                         {
-                                            progress = _driveService.Files.Export(driveFile.Id, action.ExportMimeTpye).DownloadAsync(outStream, this._cancellationToken).Result;
+                                            progress = _driveService.Files.Export(driveFile.Id, action.ExportMimeType).DownloadAsync(outStream, this._cancellationToken).Result;
                                         });
                                         if (progress.BytesDownloaded == 0 && !_cfg.ActivateWA1)
                                         {
@@ -252,11 +252,11 @@ namespace DriveExportLIB
 
             MimeTypeExportExtension mimeType_Mapper = CommonProcessing.MimeTypeExportExtensionList.SingleOrDefault(x => x.ItemMimeType == mimeType);
             if (mimeType_Mapper != null)
-                return new MimeTypeAction { Type = ExportAction.EXPORT, ExportMimeTpye = mimeType_Mapper.ExportMimeType, FileExtension = mimeType_Mapper.FileExtension };
+                return new MimeTypeAction { Type = ExportAction.EXPORT, ExportMimeType = mimeType_Mapper.ExportMimeType, FileExtension = mimeType_Mapper.FileExtension };
             else if (mimeType.StartsWith(MimeType.DriveGenericApps)) //Unsupported type
-                return new MimeTypeAction { Type = ExportAction.IGNORE, ExportMimeTpye = null, FileExtension = null };
+                return new MimeTypeAction { Type = ExportAction.IGNORE, ExportMimeType = null, FileExtension = null };
             else
-                return new MimeTypeAction { Type = ExportAction.DOWNLOAD, ExportMimeTpye = null, FileExtension = null };
+                return new MimeTypeAction { Type = ExportAction.DOWNLOAD, ExportMimeType = null, FileExtension = null };
         }
 
         private string CutTooLongFileName(string fileName)

@@ -17,7 +17,7 @@ namespace DriveExportLIB
 
         public void Exec()
         {
-            string email = _user.PrimayEmail;
+            string email = _user.PrimaryEmail;
             string folder = Path.Combine(_cfg.OutputFolder, _cfg.RemoveDomainFromFolderName ? email.Split('@')[0] : email);
 
             ExportDrive(_user, email, email, null, folder, -1);
