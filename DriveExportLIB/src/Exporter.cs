@@ -283,7 +283,7 @@ namespace DriveExportLIB
 					DoGlobalProgress(2, userCounter, userTotal, "START: " + userName);
 
 
-					UserExporter tde = new UserExporter(user, _cfg, _cancellationToken)
+					UserExporter ue = new UserExporter(user, _cfg, _cancellationToken)
 					{
 						Counters = this.Counters,
 						Log = this.Log,
@@ -291,7 +291,7 @@ namespace DriveExportLIB
 						UserProgress = this.UserProgress
 					};
 
-					tde.Exec();
+					ue.Exec();
 
 					
 					DoLog(LogLevel.INFOM, userName, "User final status : " + user.Status.ToString());

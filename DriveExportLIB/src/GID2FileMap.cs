@@ -15,15 +15,15 @@ namespace DriveExportLIB
         public DateTime SaveDT { get; set; }
 
         // for fast retrieval
-        Dictionary<string, GID2FileMapping> MyIndex1 { get; set; }
+        Dictionary<string, GID2FileMapping> IndexByGoogleID { get; set; }
 
-        Dictionary<string, GID2FileMapping> MyIndex2 { get; set; }
+        Dictionary<string, GID2FileMapping> IndexByOutputFileName { get; set; }
 
         public GID2FileMap()
         {
             Items = new List<GID2FileMapping>();
-            MyIndex1 = new Dictionary<string, GID2FileMapping>();
-            MyIndex2 = new Dictionary<string, GID2FileMapping>();
+            IndexByGoogleID = new Dictionary<string, GID2FileMapping>();
+            IndexByOutputFileName = new Dictionary<string, GID2FileMapping>();
         }
 
         public void CleanUpAndSaveToFile(string fileName)
@@ -65,7 +65,7 @@ namespace DriveExportLIB
             lock (_lockResolveMapping)
             {
                 // check if there is any existing mapping to this google ID
-                GID2FileMapping mapItem = LookUpIndex1(googleid, foldername, filename);
+                GID2FileMapping mapItem = LookUpByGoogleID(googleid, foldername, filename);
 
                 if (mapItem!=null)
                 {
@@ -75,9 +75,9 @@ namespace DriveExportLIB
                 else
                 {
                     // ok ... we didid not find a match based on google id. next check if we clash with any existing mapping from another file
-                    GID2FileMapping existingMapping2 = LookUpIndex2(foldername, filename);
+                    GID2FileMapping clashingMapping = LookUpByOutputFileName(foldername, filename);
 
-                    if (existingMapping2==null)
+                    if (clashingMapping==null)
                     {
                         // ok ... nothing is clashes . create a mapping
                         mapItem = new GID2FileMapping() { GoogleID = googleid, FolderName = foldername, InputFileName = filename, OutputFileName = filename, Processed = true };
@@ -94,7 +94,7 @@ namespace DriveExportLIB
                         {
                             counter++;
                             newFileName = fileNameWithoutExtension + "." + (counter).ToString() + extension;
-                        } while (LookUpIndex2(foldername, newFileName) != null);
+                        } while (LookUpByOutputFileName(foldername, newFileName) != null);
 
                         mapItem = new GID2FileMapping() { GoogleID = googleid, FolderName = foldername, InputFileName = filename, OutputFileName = newFileName, Processed = true };
                         AddItem(mapItem);
@@ -113,11 +113,11 @@ namespace DriveExportLIB
 
         private void UpdateIndexes(GID2FileMapping newItem)
         {
-            MyIndex1.Add(ToIndex1String(newItem), newItem);
-            MyIndex2.Add(ToIndex2String(newItem), newItem);
+            IndexByGoogleID.Add(ToGoogleIDKey(newItem), newItem);
+            IndexByOutputFileName.Add(ToOutputFileNameKey(newItem), newItem);
         }
 
-        private GID2FileMapping LookUpIndex1(string googleID, string foldername, string filename)
+        private GID2FileMapping LookUpByGoogleID(string googleID, string foldername, string filename)
         {
             var lookupItem = new GID2FileMapping()
             {
@@ -127,11 +127,11 @@ namespace DriveExportLIB
             };
 
             GID2FileMapping result;
-            MyIndex1.TryGetValue(ToIndex1String(lookupItem), out result);
+            IndexByGoogleID.TryGetValue(ToGoogleIDKey(lookupItem), out result);
             return result;
         }
 
-        private GID2FileMapping LookUpIndex2(string foldername, string filename)
+        private GID2FileMapping LookUpByOutputFileName(string foldername, string filename)
         {
             var lookupItem = new GID2FileMapping()
             {
@@ -140,16 +140,16 @@ namespace DriveExportLIB
             };
 
             GID2FileMapping result;
-            MyIndex2.TryGetValue(ToIndex2String(lookupItem), out result);
+            IndexByOutputFileName.TryGetValue(ToOutputFileNameKey(lookupItem), out result);
             return result;
         }
 
-        private string ToIndex1String(GID2FileMapping item)
+        private string ToGoogleIDKey(GID2FileMapping item)
         {
             return item.GoogleID + "#" + item.FolderName.ToLowerInvariant() + "#" + item.InputFileName.ToLowerInvariant();
         }
 
-        private string ToIndex2String(GID2FileMapping item)
+        private string ToOutputFileNameKey(GID2FileMapping item)
         {
             return item.FolderName.ToLowerInvariant() + "#" + item.OutputFileName.ToLowerInvariant();
         }

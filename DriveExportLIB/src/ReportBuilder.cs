@@ -15,9 +15,9 @@ namespace DriveExportLIB
 
        
 
-        public ReportBuilder(DriveExportConfig cfg, string appVersion, DateTime startDT, DateTime endDT, Counters counters, List<ProcessItem> userList, ExitCode exitCode)
+        public ReportBuilder(DriveExportConfig cfg, string appVersion, DateTime startDT, DateTime endDT, Counters counters, List<ProcessItem> processedItemList, ExitCode exitCode)
         {
-            this.CreateHtml(cfg, appVersion, startDT, endDT, counters, userList, exitCode);
+            this.CreateHtml(cfg, appVersion, startDT, endDT, counters, processedItemList, exitCode);
         }
 
         public void SaveToFile(string fileName)

@@ -43,15 +43,15 @@ namespace DriveExportLIB
                     if (!tempItemIDsIndex.Contains(parent))
                     {
                         apicalls++;
-                        var listRequest = driveService.Files.Get(parent); // we can always use Drive GAPI for a single specific file
-                        listRequest.Fields = "id, name, ownedByMe, parents, mimeType, modifiedTime, size, md5Checksum";
+                        var getRequest = driveService.Files.Get(parent); // we can always use Drive GAPI for a single specific file
+                        getRequest.Fields = "id, name, ownedByMe, parents, mimeType, modifiedTime, size, md5Checksum";
 
                         // execute and add folder to the googleItems list and the temporary index
                         File parentItem = null;
                         counters.IncrementGAPICalls();
                         Exporter.PL.Execute(() =>
                         {
-                            parentItem = listRequest.Execute();
+                            parentItem = getRequest.Execute();
                         });
                         googleItems.Add(parentItem);
                         tempItemIDsIndex.Add(parentItem.Id);
