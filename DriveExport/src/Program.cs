@@ -52,7 +52,7 @@ namespace DriveExport
                 {
                     msgs.ForEach(msg => Console.WriteLine(msg));
                 }
-                return 1;
+                return (int)ExitCode.GLOBAL_EXECPTION;
             }
             finally
             {
@@ -165,7 +165,7 @@ namespace DriveExport
                     throw;
                 }
 
-                return 1;
+                return (int)ExitCode.GLOBAL_EXECPTION;
             }
             finally
             {
