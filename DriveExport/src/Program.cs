@@ -244,15 +244,12 @@ namespace DriveExport
                     _writeUserProgressDT = DateTime.UtcNow;
 
 
-                    int l;
-                    int t;
-
-                    l = Console.CursorLeft;
-                    t = Console.CursorTop;
+                    int left = Console.CursorLeft;
+                    int top = Console.CursorTop;
 
                     Console.Write(((processedDocs % 2 == 0) ? '/' : '\\'));
 
-                    Console.SetCursorPosition(l, t);
+                    Console.SetCursorPosition(left, top);
                 }
 
             }

@@ -94,7 +94,6 @@ namespace DriveExportLIB
 		public ExitCode DoJob()
 		{
 			DateTime startDate = DateTime.Now;
-			DateTime startDateUTC = DateTime.UtcNow;
 
 			DoLog(NOUSERLOG, new string('#', 60));
 			DoLog(NOUSERLOG, "START JOB");

@@ -82,12 +82,12 @@ namespace DriveExportLIB
                 string itemType = null;
                 if (item is User)
                 {
-                    userNameorTeamDrive = ((User)(item)).PrimaryEmail;
+                    userNameorTeamDrive = ((User)item).PrimaryEmail;
                     itemType = "User";
                 }
                 else //TeamDrive
                 {
-                    userNameorTeamDrive = ((MyTeamDrive)(item)).TeamDriveName;
+                    userNameorTeamDrive = ((MyTeamDrive)item).TeamDriveName;
                     itemType = "TeamDrive";
                 }
 

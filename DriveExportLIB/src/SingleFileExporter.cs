@@ -99,10 +99,9 @@ namespace DriveExportLIB
                             try
                             {
 
-                                IDownloadProgress progress;
                                 using (FileStream outStream = new FileStream(fileNameFP, FileMode.Create))
                                 {
-                                    progress = null;
+                                    IDownloadProgress progress = null;
 
                                     this.Counters.IncrementGAPICalls();
                                     //Start Download
@@ -180,7 +179,7 @@ namespace DriveExportLIB
                                 if (result == MediaDownloadResult.OK && !String.IsNullOrEmpty(driveFile.Md5Checksum))
                                 {
                                     string md5 = CalculateMD5(fileNameFP).ToLower();
-                                    if (md5.ToLower() != driveFile.Md5Checksum.ToLower())
+                                    if (md5 != driveFile.Md5Checksum.ToLower())
                                         throw new WrongFileMD5($"[{fileNameFP}] localHash=" + "{" + md5 + "} googleHash={" + driveFile.Md5Checksum + "}");
                                 }
 
@@ -296,7 +295,7 @@ namespace DriveExportLIB
                 }
             }
 
-            if (Math.Abs(new FileInfo(fileNameFP).LastWriteTime.Subtract(modifiedDT).TotalSeconds) > 2)
+            if (Math.Abs(localFile.LastWriteTime.Subtract(modifiedDT).TotalSeconds) > 2)
             {
                 return true;
             }
